@@ -1,0 +1,60 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace InstallationTools.Tests
+{
+    static class TestSupport
+    {
+        public static string BinDir
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        public static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lantera-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static string Write(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>Runs a program and returns what it printed; LANG is English unless given.</summary>
+        public static string Run(string workDir, string fileName, string arguments, params string[] environment)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(fileName, arguments);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.RedirectStandardError = true;
+            psi.RedirectStandardInput = true;
+            psi.WorkingDirectory = workDir;
+            psi.EnvironmentVariables["LANG"] = "en_US.UTF-8";
+            for (int i = 0; i + 1 < environment.Length; i += 2)
+            {
+                psi.EnvironmentVariables[environment[i]] = environment[i + 1];
+            }
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardInput.Close();
+                var error = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert(p.WaitForExit(300000), fileName + " did not end");
+                return output + error.Result;
+            }
+        }
+
+        static void Assert(bool condition, string message)
+        {
+            if (!condition)
+            {
+                throw new InvalidOperationException(message);
+            }
+        }
+    }
+}
