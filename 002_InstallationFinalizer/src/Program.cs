@@ -259,9 +259,7 @@ namespace InstallationFinalizer
                         temp = new DirectoryInfo(installationFinalizerDir).Parent.Name;
                         if ("Tools" != temp)
                         {
-                            // Only the unexpected folder name is printed here, not the general
-                            // wrong-path message.
-                            Console.WriteLine("ERROR: " + temp);
+                            Console.WriteLine("ERROR: " + m_ErrorMsgWrongPath);
                             return;
                         }
 

@@ -1,0 +1,121 @@
+using System.IO;
+using Xunit;
+
+namespace InstallationTools.Tests
+{
+    public class FinalizerTests
+    {
+        const string WrongPath = "ERROR: Could not find the specified path. Please verify your LanteRa 6.0 installation.";
+
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(TestSupport.BinDir, "..", "..", "..", "..", "stubs"));
+
+        /// <summary>Copies a small managed assembly under each name into the install folder.</summary>
+        static void Install(string install, params string[] names)
+        {
+            foreach (string name in names)
+            {
+                File.Copy(Path.Combine(TestSupport.BinDir, "InstallationFilesExtractor.exe"), Path.Combine(install, name));
+            }
+        }
+
+        /// <summary>Lays out install/tools/finalizer with the built finalizer and returns install.</summary>
+        static string MakeLayout(string tools, string finalizer, out string program)
+        {
+            string install = TestSupport.NewFolder();
+            string folder = Path.Combine(install, tools, finalizer);
+            Directory.CreateDirectory(folder);
+            program = Path.Combine(folder, "InstallationFinalizer.exe");
+            File.Copy(Path.Combine(TestSupport.BinDir, "InstallationFinalizer.exe"), program);
+            return install;
+        }
+
+        static string Finalize(string program, string arguments)
+        {
+            return TestSupport.Run(Path.GetTempPath(), "mono", "\"" + program + "\" " + arguments, "LD_LIBRARY_PATH", Stubs);
+        }
+
+        [Fact]
+        public void Finalize_MakesANativeImageOfEveryInstalledAssemblyInOrder()
+        {
+            string program;
+            string install = MakeLayout("Tools", "InstallationFinalizer", out program);
+            Install(install, "LanteRa60.exe", "LanteRa.exe", "NcFbVirt.exe", "NcIoVirt.exe", "LanteRaCore.dll", "NcCncUI.NET.dll");
+
+            string output = Finalize(program, "");
+
+            foreach (string name in new[] { "LanteRa60.exe", "LanteRa.exe", "NcFbVirt.exe", "NcIoVirt.exe", "LanteRaCore.dll", "NcCncUI.NET.dll" })
+            {
+                Assert.True(File.Exists(Path.Combine(install, name + ".so")), name + "\n" + output);
+            }
+            Assert.True(output.IndexOf("NcFbVirt.exe") < output.IndexOf("NcIoVirt.exe"));
+            Assert.True(output.IndexOf("NcIoVirt.exe") < output.IndexOf("LanteRaCore.dll"));
+            Assert.True(output.IndexOf("LanteRaCore.dll") < output.IndexOf("NcCncUI.NET.dll"));
+        }
+
+        [Fact]
+        public void Finalize_WithArguments_PassesThemToNgenAndPrintsItsExitCode()
+        {
+            string program;
+            string install = MakeLayout("Tools", "InstallationFinalizer", out program);
+            Install(install, "Library.dll");
+
+            string installed = Finalize(program, "install " + Path.Combine(install, "Library.dll"));
+            string wrong = Finalize(program, "uninstall everything");
+
+            Assert.Contains("INFO: NGen exit code: 0", installed);
+            Assert.True(File.Exists(Path.Combine(install, "Library.dll.so")));
+            Assert.Contains("Usage: ngen install <assembly>", wrong);
+            Assert.Contains("INFO: NGen exit code: 1", wrong);
+        }
+
+        [Theory]
+        [InlineData("Tools", "Finalizer", true)]
+        [InlineData("Programs", "InstallationFinalizer", true)]
+        [InlineData("Tools", "InstallationFinalizer", false)]
+        public void Finalize_InAWrongLayout_PrintsTheWrongPathMessageAndMakesNoImage(string tools, string finalizer, bool withMainProgram)
+        {
+            string program;
+            string install = MakeLayout(tools, finalizer, out program);
+            Install(install, "LanteRa.exe", "NcFbVirt.exe");
+            if (withMainProgram)
+            {
+                Install(install, "LanteRa60.exe");
+            }
+
+            string output = Finalize(program, "");
+
+            Assert.Contains(WrongPath, output);
+            Assert.Empty(Directory.GetFiles(install, "*.so"));
+        }
+
+        [Fact]
+        public void Finalize_WithThreeMainPrograms_AddsNoneOfThem()
+        {
+            string program;
+            string install = MakeLayout("Tools", "InstallationFinalizer", out program);
+            Install(install, "LanteRa60.exe", "LanteRa.exe", "LanteRaOld.exe", "NcFbVirt.exe");
+
+            string output = Finalize(program, "");
+
+            Assert.Contains("INFO: File not found: 'LanteRa*.exe'", output);
+            Assert.Empty(Directory.GetFiles(install, "LanteRa*.so"));
+            Assert.True(File.Exists(Path.Combine(install, "NcFbVirt.exe.so")));
+        }
+
+        [Fact]
+        public void Finalize_WithoutAdministratorOrNgen_StopsWithTheError()
+        {
+            string program;
+            string install = MakeLayout("Tools", "InstallationFinalizer", out program);
+            Install(install, "LanteRa60.exe", "LanteRa.exe");
+
+            string noNgen = TestSupport.Run(install, "mono", "\"" + program + "\"");
+            string notAdmin = TestSupport.Run(install, "setpriv", "--reuid=65534 --regid=65534 --clear-groups mono \"" + program + "\"",
+                "LD_LIBRARY_PATH", Stubs, "HOME", install);
+
+            Assert.Contains("ERROR: Could not find the program for generating native images.", noNgen);
+            Assert.Contains("ERROR: The application can not continue.", notAdmin);
+            Assert.Empty(Directory.GetFiles(install, "*.so"));
+        }
+    }
+}
