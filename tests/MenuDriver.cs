@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -16,8 +17,28 @@ namespace InstallationTools.Tests
         public static readonly string Setup = TestSupport.NewFolder();
         static readonly Assembly Program = CopyMenu();
 
-        readonly Thread m_Thread;
+        // Mono's WinForms posts the BackgroundWorker's completion to the first UI thread of the
+        // process, so every menu runs on this one thread, one after another.
+        static readonly BlockingCollection<Action> Starts = new BlockingCollection<Action>();
+        static readonly Thread UiThread = StartUiThread();
+
+        readonly ManualResetEvent m_Ended = new ManualResetEvent(false);
         public readonly Form Form;
+
+        static Thread StartUiThread()
+        {
+            Thread thread = new Thread(() =>
+            {
+                foreach (Action start in Starts.GetConsumingEnumerable())
+                {
+                    start();
+                }
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return thread;
+        }
 
         static Assembly CopyMenu()
         {
@@ -34,20 +55,31 @@ namespace InstallationTools.Tests
 
         public MenuDriver(string uiCulture)
         {
-            m_Thread = new Thread(() => Program.EntryPoint.Invoke(null, null));
-            m_Thread.SetApartmentState(ApartmentState.STA);
-            m_Thread.CurrentUICulture = new CultureInfo(uiCulture);
-            m_Thread.Start();
-            Form = (Form)WaitFor(() => Find("InstallationMenuForm"), 30000);
+            Exception failure = null;
+            Starts.Add(() =>
+            {
+                try
+                {
+                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(uiCulture);
+                    Program.EntryPoint.Invoke(null, null);
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+                m_Ended.Set();
+            });
+            Form = (Form)WaitFor(() => failure != null ? throw failure : Find(null), 30000);
             WaitFor(() => Form.Visible ? Form : null, 30000);
             Form.Invoke(new Action(() => { }));
         }
 
-        static Form Find(string typeName)
+        /// <summary>The open menu form, or with a menu given, any other form: a message box or error dialog.</summary>
+        static Form Find(Form menu)
         {
             foreach (Form form in Application.OpenForms)
             {
-                if (form.GetType().Name == typeName)
+                if (!form.IsDisposed && (menu == null ? form.GetType().Name == "InstallationMenuForm" : form != menu))
                 {
                     return form;
                 }
@@ -101,12 +133,13 @@ namespace InstallationTools.Tests
             {
                 done = Form.BeginInvoke(action);
             }
-            Form box = (Form)WaitFor(() => done.IsCompleted ? (object)Form : Find("MessageBoxForm"), 30000);
+            Form box = (Form)WaitFor(() => done.IsCompleted ? Form : Find(Form), 30000);
             if (box == Form)
             {
                 return null;
             }
-            string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+            FieldInfo message = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            string text = message == null ? box.Text : (string)message.GetValue(box);
             box.Invoke(new Action(box.Close));
             WaitFor(() => done.IsCompleted ? (object)done : null, 30000);
             return text;
@@ -119,15 +152,15 @@ namespace InstallationTools.Tests
 
         public bool Closed
         {
-            get { return m_Thread.Join(5000); }
+            get { return m_Ended.WaitOne(5000); }
         }
 
         public void Dispose()
         {
-            if (m_Thread.IsAlive)
+            if (!m_Ended.WaitOne(0))
             {
-                Form.BeginInvoke(new Action(() => Application.ExitThread()));
-                m_Thread.Join(10000);
+                Form.BeginInvoke(new Action(Form.Close));
+                m_Ended.WaitOne(10000);
             }
         }
     }

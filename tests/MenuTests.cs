@@ -1,6 +1,7 @@
-using System.Drawing;
+using System;
 using System.IO;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using Xunit;
 
@@ -68,15 +69,14 @@ namespace InstallationTools.Tests
             string mark = Path.Combine(MenuDriver.Setup, "help-started");
             foreach (string name in new[] { "LanteRa_DE.chm", "LanteRa_EN.chm" })
             {
-                TestSupport.Write(Help(name), "#!/bin/sh\necho " + name + " > \"" + mark + "\"\n");
-                TestSupport.Run(MenuDriver.Setup, "chmod", "+x \"" + Help(name) + "\"");
+                TestSupport.WriteScript(Help(name), "echo " + name + " > \"" + mark + "\"\n");
             }
             try
             {
                 using (MenuDriver menu = new MenuDriver("de-DE"))
                 {
                     Assert.Null(menu.Click("m_btnViewDoc"));
-                    for (int i = 0; i < 100 && !File.Exists(mark); i++) System.Threading.Thread.Sleep(50);
+                    TestSupport.WaitUntil(() => File.Exists(mark));
                     Assert.Equal("LanteRa_DE.chm", File.ReadAllText(mark).Trim());
 
                     File.Delete(Help("LanteRa_DE.chm"));
@@ -106,6 +106,85 @@ namespace InstallationTools.Tests
                 raise = typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance);
                 Assert.NotNull(menu.Do(() => raise.Invoke(homepage, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0) })));
                 Assert.NotNull(menu.Click("m_btnBrowse"));
+            }
+        }
+
+        static X509Certificate2Collection RootCertificates(bool remove)
+        {
+            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindBySubjectName, "LanteRa Root CA", false);
+            if (remove)
+            {
+                store.RemoveRange(found);
+            }
+            store.Close();
+            return found;
+        }
+
+        [Fact]
+        public void Install_CopiesTheExtrasRunsTheInstallerAndImportsTheCertificate()
+        {
+            string mark = Path.Combine(MenuDriver.Setup, "installer-ran");
+            TestSupport.WriteScript(Path.Combine(MenuDriver.Setup, "LanteRa", "LanteRa60_64-Bit.msi"),
+                "echo started >> \"" + mark + "\"\nsleep 2\necho ended >> \"" + mark + "\"\n");
+            string extras = Path.Combine(MenuDriver.Setup, "Extras", "Directories");
+            TestSupport.Write(Path.Combine(extras, "readme.txt"), "readme");
+            TestSupport.Write(Path.Combine(extras, "Sub", "file.txt"), "file");
+            string documents = Path.Combine(TestSupport.NewFolder(), "Documents");
+            Directory.CreateDirectory(documents);
+            Environment.SetEnvironmentVariable("PUBLIC", Path.GetDirectoryName(documents));
+            RootCertificates(true);
+            try
+            {
+                using (MenuDriver menu = new MenuDriver("en-US"))
+                {
+                    Button close = menu.Get(() => menu.Field<Button>("m_btnClose"));
+
+                    Assert.Null(menu.Click("m_btnInstallNC"));
+                    Assert.Equal("file", File.ReadAllText(Path.Combine(documents, "Sub", "file.txt")));
+                    menu.Do(menu.Form.Close);
+                    Assert.True(menu.Get(() => menu.Form.Visible));
+                    TestSupport.WaitUntil(() => menu.Get(() => close.Enabled));
+                    Assert.Equal("started\nended\n", File.ReadAllText(mark));
+                    Assert.Single(RootCertificates(false));
+
+                    TestSupport.Write(Path.Combine(extras, "Sub", "new.txt"), "new");
+                    Assert.Null(menu.Click("m_btnInstallNC"));
+                    Assert.Equal("new", File.ReadAllText(Path.Combine(documents, "Sub", "new.txt")));
+                    TestSupport.WaitUntil(() => menu.Get(() => close.Enabled));
+
+                    Assert.Null(menu.Click("m_btnClose"));
+                    Assert.True(menu.Closed);
+                }
+            }
+            finally
+            {
+                Directory.Delete(Path.Combine(MenuDriver.Setup, "Extras"), true);
+                Directory.Delete(Path.Combine(MenuDriver.Setup, "LanteRa"), true);
+            }
+        }
+
+        [Fact]
+        public void Install_RefusesAnUnsupportedOsAndAMissingPackage()
+        {
+            FieldInfo osVersion = typeof(Environment).GetField("os", BindingFlags.NonPublic | BindingFlags.Static);
+            using (MenuDriver menu = new MenuDriver("en-US"))
+            {
+                Assert.Contains(new FileNotFoundException().Message + "\n" + Path.Combine(MenuDriver.Setup, "LanteRa", "LanteRa60_64-Bit.msi"),
+                    menu.Click("m_btnInstallNC"));
+
+                // What Mono reports without the uname stand-in: the Linux kernel's release.
+                osVersion.SetValue(null, new OperatingSystem(PlatformID.Unix, new Version(6, 18)));
+                try
+                {
+                    Assert.Equal("This version of the operating system is not supported by LanteRa 6.0.", menu.Click("m_btnInstallNC"));
+                    Assert.False(menu.Field<bool>("m_MsiStarted"));
+                }
+                finally
+                {
+                    osVersion.SetValue(null, null);
+                }
             }
         }
 

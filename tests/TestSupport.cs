@@ -18,6 +18,21 @@ namespace InstallationTools.Tests
             return dir;
         }
 
+        public static void WaitUntil(Func<bool> condition)
+        {
+            for (int i = 0; i < 600 && !condition(); i++)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Writes a shell script with its run bit.</summary>
+        public static void WriteScript(string path, string text)
+        {
+            Write(path, "#!/bin/sh\n" + text);
+            Run(Path.GetDirectoryName(path), "chmod", "+x \"" + path + "\"");
+        }
+
         public static string Write(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -35,6 +50,9 @@ namespace InstallationTools.Tests
             psi.RedirectStandardInput = true;
             psi.WorkingDirectory = workDir;
             psi.EnvironmentVariables["LANG"] = "en_US.UTF-8";
+            // The stand-ins that the test run itself is started with are not handed on.
+            psi.EnvironmentVariables.Remove("LD_PRELOAD");
+            psi.EnvironmentVariables.Remove("LD_LIBRARY_PATH");
             for (int i = 0; i + 1 < environment.Length; i += 2)
             {
                 psi.EnvironmentVariables[environment[i]] = environment[i + 1];

@@ -273,9 +273,9 @@ namespace InstallationMenu
             {
                 // Copy the files to the target dir
                 m_TempFileName = Path.Combine(targetDir.ToString(), fi.Name);
-                // Existing files are not overwritten. CopyTo throws IOException, which ends the
-                // whole copy and is swallowed in CreateDirectoriesAndCopyFiles.
-                fi.CopyTo(m_TempFileName, false);
+                // Existing files are overwritten; the read-only flag is cleared below so that the
+                // next overwrite can succeed.
+                fi.CopyTo(m_TempFileName, true);
 
                 // Only set FileAttributes for readonly files
                 m_fileAttribOld = File.GetAttributes(m_TempFileName);
@@ -339,14 +339,16 @@ namespace InstallationMenu
 
                 MyDocuments = Path.Combine(MyDocuments, "Documents");
 
-                // fallback No.1
-                DirectoryInfo diTemp = Directory.GetParent(Environment.SystemDirectory);
-                // Whatever PUBLIC gave, the result is always the system drive root plus
-                // Users\Public\Documents. Example: SystemDirectory C:\Windows\System32 gives
-                // parent C:\Windows, root C:\, result C:\Users\Public\Documents.
-                string msDocPublic = Path.Combine(diTemp.Root.Name, @"Users\Public\Documents");
-                if (!MyDocuments.Equals(msDocPublic))
-                    MyDocuments = msDocPublic;
+                // fallback No.1, only when PUBLIC's Documents folder does not exist. Example:
+                // SystemDirectory C:\Windows\System32 gives parent C:\Windows, root C:\, result
+                // C:\Users\Public\Documents.
+                if (!Directory.Exists(MyDocuments))
+                {
+                    DirectoryInfo diTemp = Directory.GetParent(Environment.SystemDirectory);
+                    string msDocPublic = Path.Combine(diTemp.Root.Name, @"Users\Public\Documents");
+                    if (!MyDocuments.Equals(msDocPublic))
+                        MyDocuments = msDocPublic;
+                }
 
             }
 
@@ -608,10 +610,10 @@ namespace InstallationMenu
 
         void InstallationMenuForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // The cancel rules below apply only when m_CloseBecauseOfError is set. Shutdown and
-            // Application.Exit always close; user or Task Manager closes are refused while the
-            // installer runs.
-            if (m_CloseBecauseOfError)
+            // The cancel rules below apply unless the menu closes itself because of an error.
+            // Shutdown and Application.Exit always close; user or Task Manager closes are refused
+            // while the installer runs.
+            if (!m_CloseBecauseOfError)
             {
                 switch (e.CloseReason)
                 {
