@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -21,6 +22,9 @@ namespace InstallationTools.Tests
         // process, so every menu runs on this one thread, one after another.
         static readonly BlockingCollection<Action> Starts = new BlockingCollection<Action>();
         static readonly Thread UiThread = StartUiThread();
+
+        // The menus of earlier tests, which may still be listed as open for a moment.
+        static readonly List<Form> Earlier = new List<Form>();
 
         readonly ManualResetEvent m_Ended = new ManualResetEvent(false);
         public readonly Form Form;
@@ -70,8 +74,9 @@ namespace InstallationTools.Tests
                 m_Ended.Set();
             });
             Form = (Form)WaitFor(() => failure != null ? throw failure : Find(null), 30000);
-            WaitFor(() => Form.Visible ? Form : null, 30000);
-            Form.Invoke(new Action(() => { }));
+            Earlier.Add(Form);
+            // Load has run once it has chosen a language in the list.
+            WaitFor(() => Get(() => Field<ComboBox>("m_cboLanguage").SelectedIndex) >= 0 ? Form : null, 30000);
         }
 
         /// <summary>The open menu form, or with a menu given, any other form: a message box or error dialog.</summary>
@@ -79,7 +84,7 @@ namespace InstallationTools.Tests
         {
             foreach (Form form in Application.OpenForms)
             {
-                if (!form.IsDisposed && (menu == null ? form.GetType().Name == "InstallationMenuForm" : form != menu))
+                if (!form.IsDisposed && (menu == null ? form.GetType().Name == "InstallationMenuForm" && !Earlier.Contains(form) : form != menu))
                 {
                     return form;
                 }
