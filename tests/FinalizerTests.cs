@@ -39,11 +39,12 @@ namespace InstallationTools.Tests
         {
             string program;
             string install = MakeLayout("Tools", "InstallationFinalizer", out program);
-            Install(install, "LanteRa60.exe", "LanteRa.exe", "NcFbVirt.exe", "NcIoVirt.exe", "LanteRaCore.dll", "NcCncUI.NET.dll");
+            string[] names = { "LanteRa60.exe", "LanteRa.exe", "NcFbVirt.exe", "NcIoVirt.exe", "LanteRaCore.dll", "NcCncUI.NET.dll" };
+            Install(install, names);
 
             string output = Finalize(program, "");
 
-            foreach (string name in new[] { "LanteRa60.exe", "LanteRa.exe", "NcFbVirt.exe", "NcIoVirt.exe", "LanteRaCore.dll", "NcCncUI.NET.dll" })
+            foreach (string name in names)
             {
                 Assert.True(File.Exists(Path.Combine(install, name + ".so")), name + "\n" + output);
             }

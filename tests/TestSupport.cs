@@ -62,16 +62,8 @@ namespace InstallationTools.Tests
                 p.StandardInput.Close();
                 var error = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();
-                Assert(p.WaitForExit(300000), fileName + " did not end");
+                Xunit.Assert.True(p.WaitForExit(300000), fileName + " did not end");
                 return output + error.Result;
-            }
-        }
-
-        static void Assert(bool condition, string message)
-        {
-            if (!condition)
-            {
-                throw new InvalidOperationException(message);
             }
         }
     }
