@@ -18,10 +18,10 @@ namespace InstallationTools.Tests
             }
         }
 
-        /// <summary>Lays out install/tools/finalizer with the built finalizer and returns install.</summary>
+        /// <summary>Lays out "LanteRa 6.0"/tools/finalizer with the built finalizer and returns install.</summary>
         static string MakeLayout(string tools, string finalizer, out string program)
         {
-            string install = TestSupport.NewFolder();
+            string install = Path.Combine(TestSupport.NewFolder(), "LanteRa 6.0");
             string folder = Path.Combine(install, tools, finalizer);
             Directory.CreateDirectory(folder);
             program = Path.Combine(folder, "InstallationFinalizer.exe");
@@ -60,7 +60,7 @@ namespace InstallationTools.Tests
             string install = MakeLayout("Tools", "InstallationFinalizer", out program);
             Install(install, "Library.dll");
 
-            string installed = Finalize(program, "install " + Path.Combine(install, "Library.dll"));
+            string installed = Finalize(program, "install \"" + Path.Combine(install, "Library.dll") + "\"");
             string wrong = Finalize(program, "uninstall everything");
 
             Assert.Contains("INFO: NGen exit code: 0", installed);

@@ -79,9 +79,15 @@ namespace InstallationFinalizer
             Console.WriteLine("***");
             Process p = new Process();
             p.StartInfo.FileName = m_NgenFileLocation;
-            // The arguments are joined with single spaces and passed to ngen as they are. Quotes
-            // removed by the command-line parser are not put back, so an argument containing
-            // spaces reaches ngen split.
+            // The arguments are joined with single spaces. An argument containing spaces is quoted
+            // again, since the command-line parser removed its quotes, so it reaches ngen whole.
+            for (int i = 0; i < cmdLineArgs.Length; i++)
+            {
+                if (cmdLineArgs[i].Contains(" "))
+                {
+                    cmdLineArgs[i] = "\"" + cmdLineArgs[i] + "\"";
+                }
+            }
             p.StartInfo.Arguments = string.Join(" ", cmdLineArgs);
 
             p.StartInfo.RedirectStandardError = true;
