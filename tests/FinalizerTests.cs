@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace InstallationTools.Tests
@@ -67,6 +68,33 @@ namespace InstallationTools.Tests
             Assert.True(File.Exists(Path.Combine(install, "Library.dll.so")));
             Assert.Contains("Usage: ngen install <assembly>", wrong);
             Assert.Contains("INFO: NGen exit code: 1", wrong);
+        }
+
+        [Fact]
+        public void Finalize_WhenNgenWritesMuchErrorOutput_PrintsItAndGoesOn()
+        {
+            string program;
+            string install = MakeLayout("Tools", "InstallationFinalizer", out program);
+            Install(install, "LanteRa60.exe", "LanteRa.exe", "NcCncUI.NET.dll");
+            // Each of the 1000 methods calls a library that is not installed, and ngen reports each.
+            string work = TestSupport.NewFolder();
+            StringBuilder source = new StringBuilder("public class L {\n");
+            for (int i = 0; i < 1000; i++)
+            {
+                source.AppendLine("public int M" + i + "() { return D.F(); }");
+            }
+            TestSupport.Write(Path.Combine(work, "Lib.cs"), source + "}");
+            TestSupport.Write(Path.Combine(work, "Dep.cs"), "public class D { public static int F() { return 1; } }");
+            TestSupport.Run(work, "mcs", "-t:library Dep.cs");
+            TestSupport.Run(work, "mcs", "-t:library -r:Dep.dll -out:\"" + Path.Combine(install, "LanteRaLib.dll") + "\" Lib.cs");
+
+            string withArguments = Finalize(program, "install \"" + Path.Combine(install, "LanteRaLib.dll") + "\"");
+            string fromLayout = Finalize(program, "");
+
+            Assert.Contains("Unable to compile method 'int L:M999 ()'", withArguments);
+            Assert.Contains("INFO: NGen exit code: 0", withArguments);
+            Assert.Contains("Unable to compile method 'int L:M999 ()'", fromLayout);
+            Assert.True(File.Exists(Path.Combine(install, "NcCncUI.NET.dll.so")));
         }
 
         [Theory]

@@ -61,9 +61,14 @@ namespace InstallationTools.Tests
             {
                 p.StandardInput.Close();
                 var error = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd();
-                Xunit.Assert.True(p.WaitForExit(300000), fileName + " did not end");
-                return output + error.Result;
+                var output = p.StandardOutput.ReadToEndAsync();
+                bool ended = p.WaitForExit(300000);
+                if (!ended)
+                {
+                    p.Kill();
+                }
+                Xunit.Assert.True(ended, fileName + " did not end");
+                return output.Result + error.Result;
             }
         }
     }

@@ -56,6 +56,9 @@ namespace InstallationFinalizer
                         // Redirecting standard error requires UseShellExecute to be false.
                         p.StartInfo.UseShellExecute = false;
                         p.Start();
+                        // ngen's error output is read to its end and printed before the wait, so
+                        // that ngen never blocks on a full pipe.
+                        Console.Write(p.StandardError.ReadToEnd());
                         p.WaitForExit();
                         p.Close();
                         p.Dispose();
@@ -96,11 +99,11 @@ namespace InstallationFinalizer
             try
             {
                 p.Start();
-                p.WaitForExit();
 
-                // This reads ngen's error output only after it has exited, then prints it with the
-                // exit code.
+                // ngen's error output is read to its end before the wait, so that ngen never
+                // blocks on a full pipe, then printed with the exit code.
                 Console.WriteLine(p.StandardError.ReadToEnd());
+                p.WaitForExit();
                 Console.WriteLine("INFO: NGen exit code: " + p.ExitCode);
 
                 p.Close();
