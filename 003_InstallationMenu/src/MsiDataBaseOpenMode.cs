@@ -5,12 +5,13 @@ namespace InstallationMenu
     /// </summary>
     public enum MsiDataBaseOpenMode
     {
-        MSIDBOPEN_CREATEDIRECT = 0,
-        MSIDBOPEN_CREATE = 1,
+        MSIDBOPEN_CREATEDIRECT = 4,
+        MSIDBOPEN_CREATE = 3,
         MSIDBOPEN_DIRECT = 2,
-        MSIDBOPEN_READONLY = 3,
-        MSIDBOPEN_TRANSACT = 4,
-        MSIDBOPEN_PATCHFILE = 5,
+        MSIDBOPEN_READONLY = 0,
+        MSIDBOPEN_TRANSACT = 1,
+        // A flag added to another mode; 32 / sizeof(WCHAR) for the Unicode functions.
+        MSIDBOPEN_PATCHFILE = 16,
     }
     
 }
