@@ -69,6 +69,26 @@ namespace InstallationTools.Tests
         }
 
         [Fact]
+        public void Extract_WhenAnUnpackedFolderIsMissing_PrintsTheErrorAndKeepsTheFiles()
+        {
+            string work = TestSupport.NewFolder();
+            TestSupport.Write(Path.Combine(work, "readme.txt"), "no CommonFiles folder");
+            TestSupport.Write(Path.Combine(work, "DriverFiles", "drv.txt"), "drv");
+            Directory.CreateDirectory(Path.Combine(work, "src dir"));
+            MakeArchive(work, "readme.txt", Path.Combine(work, "src dir", "CommonFiles.exe"));
+            MakeArchive(work, "DriverFiles", Path.Combine(work, "src dir", "DriverFiles_64-Bit.exe"));
+            Directory.Delete(Path.Combine(work, "DriverFiles"), true);
+
+            string output = TestSupport.Run(work, "mono", "\"" + Extractor + "\" /src dir/install");
+
+            string install = Path.Combine(work, "install");
+            Assert.Contains("ERROR:\nCould not find a part of the path", output);
+            Assert.DoesNotContain("Exiting application...", output);
+            Assert.Equal("drv", File.ReadAllText(Path.Combine(install, "DriverFiles", "drv.txt")));
+            Assert.True(File.Exists(Path.Combine(install, "DriverFiles_64-Bit.exe")));
+        }
+
+        [Fact]
         public void Extract_WithoutArchivesOrArguments_PrintsTheError()
         {
             string work = TestSupport.NewFolder();

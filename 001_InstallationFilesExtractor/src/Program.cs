@@ -85,8 +85,8 @@ namespace InstallationFilesExtractor
 
         /// <summary>
         /// Order matters: files from DriverFiles overwrite same-named files from CommonFiles. Any
-        /// exception ends the merge at that point without a message, and Main goes on to delete
-        /// both folders.
+        /// exception ends the merge at that point and goes on to Main, which prints it and keeps
+        /// the unpacked folders and the archives.
         /// </summary>
         static void CopyNewFiles()
         {
@@ -97,7 +97,9 @@ namespace InstallationFilesExtractor
                 Copy(Path.Combine(m_InstallDirectory, "DriverFiles"), m_InstallDirectory);
             }
             catch
-            {}
+            {
+                throw;
+            }
         }
 
         static void ExtractFiles(string selfExtractingZipFile)
@@ -115,11 +117,13 @@ namespace InstallationFilesExtractor
             // Wait for 10 minutes.
             proc.WaitForExit(600000);
 
-            // A process still running after the timeout is killed, and Main carries on with
-            // whatever was unpacked by then.
+            // A process still running after the timeout is killed and waited for, so that its
+            // archive is free again, and Main carries on with whatever was unpacked by then.
             if (!(proc.HasExited))
             {
                 proc.Kill();
+                proc.WaitForExit();
+                proc.Close();
             }
             else
             {
