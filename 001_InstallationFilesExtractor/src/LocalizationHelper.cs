@@ -22,9 +22,9 @@ namespace InstallationFilesExtractor
         public static void Initialize()
         {
             // Only the language part counts, so de-DE, de-AT and de-CH all give German.
-            string currentUICultureTwoLetterISOLanguageNameToLowerInvariant = Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
+            string languageName = Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
 
-            if ("de" == currentUICultureTwoLetterISOLanguageNameToLowerInvariant)
+            if ("de" == languageName)
             {
                 m_WizardLanguage = WizardLanguageInfo.German;
             }

@@ -166,14 +166,13 @@ namespace InstallationFilesExtractor
                 m_SourceDirectory = commandLineArguments[0];
                 m_InstallDirectory = commandLineArguments[1];
 
-                if (!(Directory.Exists(m_InstallDirectory) == true))
+                if (!Directory.Exists(m_InstallDirectory))
                 {
                     Directory.CreateDirectory(m_InstallDirectory);
                 }
 
                 // Copy the self-extracting installation files to the installation directory.
-                string installationFile1 = string.Empty;
-                installationFile1 = Path.Combine(m_InstallDirectory, "CommonFiles.exe");
+                string installationFile1 = Path.Combine(m_InstallDirectory, "CommonFiles.exe");
 
                 // The copied archives are later deleted from the install folder, and the source
                 // folder is left unchanged.
