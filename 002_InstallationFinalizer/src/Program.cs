@@ -210,7 +210,7 @@ namespace InstallationFinalizer
                 "'Tools\\InstallationFinalizer',click the right mouse on it and choose 'Run as Administrator'.");
                 Console.WriteLine("***");
                 Console.WriteLine("Press any key to end this program.");
-                var key = Console.ReadKey(true); // intercept key so it's not printed to console
+                Console.ReadKey(true); // intercept key so it's not printed to console
                 return;
             }
             else
@@ -223,7 +223,7 @@ namespace InstallationFinalizer
                 Console.WriteLine("ERROR: Could not find the program for generating native images.");
                 Console.WriteLine("***");
                 Console.WriteLine("Press any key to end this program.");
-                var key = Console.ReadKey(true); // intercept key so it's not printed to console
+                Console.ReadKey(true); // intercept key so it's not printed to console
                 return;
             }
             else
@@ -283,13 +283,10 @@ namespace InstallationFinalizer
                         }
 
 
-                        // "C:\Program Files\LanteRa GmbH\LanteRa 6.0"
-                        string ncAppInstallationDir = ncInstallationDir;
-
                         // e.g. C:\Program Files\LanteRa GmbH\LanteRa 6.0\LanteRa.exe
                         // or   C:\Program Files\LanteRa GmbH\LanteRa 6.0\LanteRa60.exe
                         string searchPattern = "LanteRa*.exe";
-                        files = Directory.GetFiles(ncAppInstallationDir, searchPattern);
+                        files = Directory.GetFiles(ncInstallationDir, searchPattern);
                         // Exactly two matches are required. With any other count none of them is
                         // added.
                         if (2 == files.Length)
@@ -306,7 +303,7 @@ namespace InstallationFinalizer
 
 
                         searchPattern = "NcFbVirt*.exe";
-                        files = Directory.GetFiles(ncAppInstallationDir, searchPattern);
+                        files = Directory.GetFiles(ncInstallationDir, searchPattern);
                         // Exactly one match is required. If there are several, none is added.
                         if (1 == files.Length)
                         {
@@ -318,7 +315,7 @@ namespace InstallationFinalizer
                         }
 
                         searchPattern = "NcIoVirt*.exe";
-                        files = Directory.GetFiles(ncAppInstallationDir, searchPattern);
+                        files = Directory.GetFiles(ncInstallationDir, searchPattern);
                         if (1 == files.Length)
                         {
                             alAssemblies.Add(files[0]);
@@ -329,7 +326,7 @@ namespace InstallationFinalizer
                         }
 
                         searchPattern = "LanteRa*.dll";
-                        files = Directory.GetFiles(ncAppInstallationDir, searchPattern);
+                        files = Directory.GetFiles(ncInstallationDir, searchPattern);
                         // Any number of libraries is accepted. With none, only an info line is
                         // written.
                         if (0 < files.Length)
@@ -346,7 +343,7 @@ namespace InstallationFinalizer
 
 
                         searchPattern = "Nc*UI.NET.dll";
-                        files = Directory.GetFiles(ncAppInstallationDir, searchPattern);
+                        files = Directory.GetFiles(ncInstallationDir, searchPattern);
                         if (0 < files.Length)
                         {
                             for (int i = 0; i < files.Length; i++)
