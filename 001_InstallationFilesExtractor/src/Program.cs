@@ -90,16 +90,9 @@ namespace InstallationFilesExtractor
         /// </summary>
         static void CopyNewFiles()
         {
-            try
-            {
-                Copy(Path.Combine(m_InstallDirectory, "CommonFiles"), m_InstallDirectory);
+            Copy(Path.Combine(m_InstallDirectory, "CommonFiles"), m_InstallDirectory);
 
-                Copy(Path.Combine(m_InstallDirectory, "DriverFiles"), m_InstallDirectory);
-            }
-            catch
-            {
-                throw;
-            }
+            Copy(Path.Combine(m_InstallDirectory, "DriverFiles"), m_InstallDirectory);
         }
 
         static void ExtractFiles(string selfExtractingZipFile)
@@ -123,12 +116,9 @@ namespace InstallationFilesExtractor
             {
                 proc.Kill();
                 proc.WaitForExit();
-                proc.Close();
             }
-            else
-            {
-                proc.Close();
-            }
+
+            proc.Close();
         }
 
         [STAThread]
