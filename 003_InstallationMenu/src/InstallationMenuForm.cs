@@ -962,19 +962,21 @@ namespace InstallationMenu
 
         private void m_lblHomepage_MouseEnter(object sender, EventArgs e)
         {
-            // The font made by the last hover is disposed; the label's first font is kept.
-            Font fntOld = m_lblHomepage.Font;
-            m_lblHomepage.Font = new Font(m_fntTemp, FontStyle.Underline);
-            if (fntOld != m_fntTemp)
-                fntOld.Dispose();
+            SetHomepageFontStyle(FontStyle.Underline);
             Cursor = Cursors.Hand;
         }
 
         private void m_lblHomepage_MouseLeave(object sender, EventArgs e)
         {
             Cursor = Cursors.Default;
+            SetHomepageFontStyle(FontStyle.Regular);
+        }
+
+        private void SetHomepageFontStyle(FontStyle style)
+        {
+            // The font made by the last hover is disposed; the label's first font is kept.
             Font fntOld = m_lblHomepage.Font;
-            m_lblHomepage.Font = new Font(m_fntTemp, FontStyle.Regular);
+            m_lblHomepage.Font = new Font(m_fntTemp, style);
             if (fntOld != m_fntTemp)
                 fntOld.Dispose();
         }
